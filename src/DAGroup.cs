@@ -142,7 +142,7 @@ namespace OPCDA.NET.Controls
 		[DefaultValue(null)]
 		[Category("OPC"), Browsable(true), Description("The Form object that uses this control and requires thread synchronization.")]
 		public Form OwnerForm { get { return _ownerForm; } set { _ownerForm = value; } }
-		[DefaultValue(false)]
+		[DefaultValue(true)]
 		[Category("OPC"), Description("Determines wether the group enables the server callback handling for asynchronous handling.")]
 		public bool AsyncCallbacksEnabled { get { return _asyncCallbacksEnabled; } set { _asyncCallbacksEnabled = value; } }
 		[DefaultValue(10)]
@@ -331,6 +331,9 @@ namespace OPCDA.NET.Controls
 				_isCreated = true;
 				_daSrv.daGroups.Add(this);
 				_group = group;
+				// A KeepAliveRate set before Create is handed to the group and starts the watchdog.
+				if (_keepAliveRate > 0)
+					KeepAliveRate = _keepAliveRate;
 				// The server may revise the requested rate; the revised value is kept for
 				// UpdRateRevised.
 				_rateRevised = _group.UpdateRate;
