@@ -96,6 +96,12 @@ namespace OPCDA.NET.Controls
 			{
 				if( components != null )
 					components.Dispose();
+				keepAliveCheckStop();
+				if (_group != null)
+				{
+					_group.Dispose();
+					_group = null;
+				}
 			}
 			base.Dispose( disposing );
 		}
@@ -319,6 +325,7 @@ namespace OPCDA.NET.Controls
 			if (ex != null)
 			{
 				_error = ex;
+				keepAliveCheckStop();
 				if (info.completeHnd != null)
 					info.completeHnd(ex, info.tag);
 				else if (ex != null)
@@ -424,11 +431,12 @@ namespace OPCDA.NET.Controls
 					onCompleted(null,tag);
 				return;
 			}
-			// The group is marked not created and unregistered before the server answers, so a
-			// failed removal still leaves it locally removed.
+			// The group is marked not created, unregistered and its watchdog stopped before the
+			// server answers, so a failed removal still leaves it locally removed.
 			ReqInfo info = new ReqInfo(tag, onCompleted);
 			_isCreated = false;
 			_daSrv.daGroups.Remove(this);
+			keepAliveCheckStop();
 			_group.Remove(info, new OnBGGrpRemoved(onRemoved));
 		}
 
@@ -445,7 +453,7 @@ namespace OPCDA.NET.Controls
 				if (info.completeHnd != null)
 					info.completeHnd(ex, info.tag);
 				else
-					_daSrv.daGeneralNotification("Exception at Remove Group",ex,tag);
+					_daSrv.daGeneralNotification("Exception at Remove Group",ex,info.tag);
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
 using OPC;
@@ -255,6 +256,7 @@ public class DAGroupTests
 	{
 		DAGroup group = NewGroup(new OwnerForm());
 		group.AsyncCallbacksEnabled = false;
+		Assert.True(TypeDescriptor.GetProperties(group)["AsyncCallbacksEnabled"].ShouldSerializeValue(group));
 		group.KeepAliveRate = 200;
 		notes = Notes(group.DAServer);
 		Assert.Null(Create(group));
@@ -271,17 +273,21 @@ public class DAGroupTests
 		group.Dispose();
 	}
 
-	[Fact]
-	public void DisposeStopsTheWatchdog()
+	[Theory, InlineData(true), InlineData(false)]
+	public void RemoveAndDisposeStopTheWatchdog(bool remove)
 	{
 		ArrayList notes;
 		DAGroup group = Silent(out notes);
 		WaitFor(delegate { return notes.Count > 0; });
-		group.Dispose();
+		if (remove)
+			group.Remove(null, null);
+		else
+			group.Dispose();
 		Pump(100);
 		int count = notes.Count;
 		Pump(600);
 		Assert.Equal(count, notes.Count);
+		group.Dispose();
 	}
 
 	[Fact]
