@@ -379,13 +379,12 @@ namespace OPCDA.NET.Controls
 					{
 						// The result array corresponds to the definitions by index, so rslt[i]
 						// belongs to idefs[i].
-						OPCItemDef[] theItemDefsCopy = addInfo.idefs;
-						DAOpcItem item = Items.GetByID(theItemDefsCopy[i].ItemID);
+						DAOpcItem item = Items.GetByID(addInfo.idefs[i].ItemID);
 						if (item != null)
 						{
 							item._error = rslt[i].Error;
 						}
-						BGException ex1 = new BGException(rslt[i].Error,"AddItems failed for item "+theItemDefsCopy[i].ItemID+"  with error 0x"+rslt[i].Error.ToString("X"));
+						BGException ex1 = new BGException(rslt[i].Error,"AddItems failed for item "+addInfo.idefs[i].ItemID+"  with error 0x"+rslt[i].Error.ToString("X"));
 						if(addInfo.rinf.completeHnd != null)
 							addInfo.rinf.completeHnd(ex1, addInfo.rinf.tag);
 						else
@@ -393,7 +392,6 @@ namespace OPCDA.NET.Controls
 					}
 				}
 				addItemsResult = rslt;
-				OPCItemDef[] theItemDefsCopy1 = addInfo.idefs;
 
 				// Definitions in the item sets are matched to added items by ItemID and take their
 				// server handle, client handle and error. The first match wins, and a definition
@@ -403,10 +401,10 @@ namespace OPCDA.NET.Controls
 					foreach (DAItemValue itdef in set)
 					{
 						for (int i = 0; i < rslt.Length; i++)
-						if (theItemDefsCopy1[i].ItemID == itdef.ItemID)
+						if (addInfo.idefs[i].ItemID == itdef.ItemID)
 						{
 						    itdef.ServerHandle = rslt[i].HandleServer;
-							itdef.ClientHandle = theItemDefsCopy1[i].HandleClient;
+							itdef.ClientHandle = addInfo.idefs[i].HandleClient;
 							itdef.Error = rslt[i].Error;
 							break;
 						}
