@@ -314,7 +314,7 @@ namespace OPCDA.NET.Controls
 			{
 				if (info.completeHnd != null)
 					info.completeHnd(ex, info.tag);
-				else if (ex != null)
+				else
 					_daSrv.daGeneralNotification("Exception at Connect",ex,info.tag);
 			}
 		}
@@ -328,7 +328,7 @@ namespace OPCDA.NET.Controls
 				keepAliveCheckStop();
 				if (info.completeHnd != null)
 					info.completeHnd(ex, info.tag);
-				else if (ex != null)
+				else
 					_daSrv.daGeneralNotification("AddGroup failed.", ex, info.tag);
 			}
 			else 
@@ -368,7 +368,7 @@ namespace OPCDA.NET.Controls
 				_error = ex;
 				if (addInfo.rinf.completeHnd != null)
 					addInfo.rinf.completeHnd(ex, addInfo.rinf.tag);
-				else if (ex != null)
+				else
 					_daSrv.daGeneralNotification("AddItems failed.", ex, addInfo.rinf.tag);
 			}
 			else
