@@ -186,9 +186,9 @@ namespace OPCDA.NET.Controls
 			if (_ownerForm != null)
 			{
 				Type ownerType = _ownerForm.GetType();
-				MethodInfo[] methodlist = ownerType.GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance);
+				MethodInfo[] ownerMethods = ownerType.GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance);
 
-				foreach(MethodInfo mi in methodlist)
+				foreach(MethodInfo mi in ownerMethods)
 				{
 					if(mi.ReturnType == typeof(void))
 					{
@@ -535,8 +535,8 @@ namespace OPCDA.NET.Controls
 						Type type = item.VisualControl.Instance.GetType();
 						if(item.VisualControl.AssignToTagProperty)
 						{
-							PropertyInfo pInfo0 = type.GetProperty("Tag");
-							if (pInfo0 != null)
+							PropertyInfo tagInfo = type.GetProperty("Tag");
+							if (tagInfo != null)
 							{
 								// itemValue is built at most once per item state and shared by the
 								// handler, the Tag property and the bound property.
@@ -550,7 +550,7 @@ namespace OPCDA.NET.Controls
 									itemValue.Timestamp= itemState.TimeStampNet;
 									itemValue.Error = itemState.Error;
 								}
-								pInfo0.SetValue(item.VisualControl.Instance, itemValue, null);
+								tagInfo.SetValue(item.VisualControl.Instance, itemValue, null);
 							}
 						}
 
@@ -567,13 +567,13 @@ namespace OPCDA.NET.Controls
 								{
 									if (pInfo.PropertyType == typeof(string[]))
 									{
-										Type ipt = itemState.DataValue.GetType();
+										Type valueType = itemState.DataValue.GetType();
 
-										if (ipt.IsArray)
+										if (valueType.IsArray)
 										{
-											if (ipt == typeof(string[]))
+											if (valueType == typeof(string[]))
 												pInfo.SetValue(item.VisualControl.Instance, itemState.DataValue, null);
-											else if (ipt == typeof(int[]))
+											else if (valueType == typeof(int[]))
 											{
 												// Each element is converted separately, e.g.
 												// int[]{3, 7} becomes {"3", "7"}. Array types other
